@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+namespace Downloader.Logging
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warning,
+        Error,
+        Critical
+    }
+
+    public interface ILogger
+    {
+        void Log(LogLevel level, string message);
+        void Log(LogLevel level, string message, Exception exception);
+        /// <summary>
+        /// Returns a Task so callers can await the logger finishing its work.
+        /// </summary>
+        Task Finish();
+    }
+}
