@@ -7,11 +7,13 @@ namespace Downloader.Logging
     public enum LogLevel
     {
         Trace,
+        Verbose = Trace,
         Debug,
         Info,
         Warning,
         Error,
-        Critical
+        Critical,
+        Fatal = Critical
     }
 
     public interface ILogger

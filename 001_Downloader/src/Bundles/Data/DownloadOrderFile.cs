@@ -114,7 +114,10 @@ namespace Downloader.Bundles.Data
                     int order = defaultOrder;
                     if(columns.Length > 1)
                         if (!Int32.TryParse(columns[1], out order))
+                        {
+                            order = defaultOrder;
                             logger.Warning($"Failed to parse order in line '{line}'. Taken {defaultOrder}");
+                        }
                     // maxOrder starts at 0, so negative orders never raise it and an empty file
                     // gives 0.
                     if (order > maxOrder)

@@ -14,6 +14,7 @@ namespace Downloader.Bundles.Data
         NeedDeleteInTemp,
         DeletedOnHost,
         DeletedOnHostThenLocally,
+        UnknownInLocal,
         ErrorFinal
     }
     
@@ -84,7 +85,9 @@ namespace Downloader.Bundles.Data
         /// </summary>
         DontChange = -1,
         Critical,
-        HighPriority
+        HighPriority,
+        First = Critical,
+        Second = HighPriority
     }
     
     public struct DownloadProgress
