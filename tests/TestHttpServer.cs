@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Downloader.Threading;
+
+namespace ZentaTro.Tests
+{
+    /// <summary>
+    /// An HttpListener on 127.0.0.1 at a free port that answers GET with the bytes stored under the
+    /// request path (404 otherwise).
+    /// </summary>
+    public sealed class TestHttpServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
+        public string Url { get; }
+
+        public TestHttpServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}";
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            Task.Run(ServeAsync);
+        }
+
+        public void Set(string path, string text) => Files[path] = Encoding.UTF8.GetBytes(text);
+
+        /// <summary>
+        /// Stores a file under set/path and rewrites set/hash.map from the set's files.
+        /// </summary>
+        public void SetFile(string set, string path, string text, string hash = null)
+        {
+            Set($"/{set}/{path}", text);
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var lines = Files.Where(x => x.Key.StartsWith($"/{set}/") && !x.Key.EndsWith("/hash.map")).Select(x =>
+            {
+                var relative = x.Key.Substring(set.Length + 2);
+                var temp = Path.Combine(folder, "file");
+                File.WriteAllBytes(temp, x.Value);
+                var fileHash = relative == path && hash != null ? hash : Downloader.Bundles.HashMapTool.CalculateHash(temp);
+                return $"{Path.GetFileName(relative)},{relative},{fileHash},{x.Value.Length}";
+            });
+            Set($"/{set}/hash.map", string.Join("\n", lines.ToList()));
+        }
+
+        public void Remove(string set, string path)
+        {
+            Files.TryRemove($"/{set}/{path}", out _);
+            var first = Files.Keys.First(x => x.StartsWith($"/{set}/") && !x.EndsWith("/hash.map"));
+            SetFile(set, first.Substring(set.Length + 2), Encoding.UTF8.GetString(Files[first]));
+        }
+
+        private async Task ServeAsync()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch { return; }
+                using var response = context.Response;
+                if (Files.TryGetValue(context.Request.Url.AbsolutePath, out var bytes))
+                    await response.OutputStream.WriteAsync(bytes);
+                else
+                    response.StatusCode = 404;
+            }
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    /// <summary>
+    /// Runs every action at once on the calling thread; repeated actions are not run.
+    /// </summary>
+    public class ImmediateDispatcher : IEventDispatcher
+    {
+        public void InvokeAsync(Action action) => action();
+        public IDisposable InvokeRepeat(Func<bool> action, TimeSpan interval) => new MemoryStream();
+    }
+}
