@@ -63,11 +63,11 @@ namespace ZentaTro
             this.Close(false);
         }
 
-        protected override bool HandleClosing()
+        protected override void OnClosed(System.EventArgs e)
         {
             this.FindControl<Button>("Yes").Click -= this.OnYesClicked;
             this.FindControl<Button>("No").Click -= this.OnNoClicked;
-            return base.HandleClosing();
+            base.OnClosed(e);
         }
     }
 }

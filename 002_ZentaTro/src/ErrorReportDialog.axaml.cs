@@ -34,15 +34,15 @@ namespace ZentaTro
             this.AttachDevTools();
 #endif
             LocalizationService localizationService = AvaloniaLocator.Current.GetService<LocalizationService>()!;
-            FindControl<Button>("Send").Click += (s, e) => SendReportAndClose();
-            FindControl<Button>("Close").Click += (s, e) => Close();
+            this.FindControl<Button>("Send").Click += (s, e) => SendReportAndClose();
+            this.FindControl<Button>("Close").Click += (s, e) => Close();
 
-            FindControl<TextBox>("Email").KeyDown += (s, e) =>
+            this.FindControl<TextBox>("Email").KeyDown += (s, e) =>
             {
                 if (e.Key == Key.Enter)
-                    FindControl<TextBox>("Text").Focus();
+                    this.FindControl<TextBox>("Text").Focus();
             };
-            FindControl<Button>("Privacy Policy").Click += (s, e) =>
+            this.FindControl<Button>("Privacy Policy").Click += (s, e) =>
             {
                 UrlHelper.OpenUrl(configuration.GetValue<string>("urls:privacy-policy", "http://launcher.example/privacy.html"));
             };
@@ -81,8 +81,8 @@ namespace ZentaTro
                 return;
             }
 
-            string text = FindControl<TextBox>("Text").Text;
-            string email = FindControl<TextBox>("Email").Text;
+            string text = this.FindControl<TextBox>("Text").Text;
+            string email = this.FindControl<TextBox>("Email").Text;
             string installerData = IdentityHelper.ReadInstallerTag() ?? IdentityHelper.ReadInstallerKey();
 
             logger.Info($"Send manual bugreport: text = {text}; installerData = {installerData}");

@@ -162,9 +162,12 @@ namespace ZentaTro
         }
 
 
-        protected override void HandleWindowStateChanged(WindowState state)
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
-            base.HandleWindowStateChanged(state);
+            base.OnPropertyChanged(change);
+            if (change.Property != WindowStateProperty)
+                return;
+            var state = change.GetNewValue<WindowState>();
 
             try
             {
@@ -210,7 +213,7 @@ namespace ZentaTro
             WindowState = WindowState.Normal;
         }
 
-        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        protected override void OnClosing(WindowClosingEventArgs e)
         {
             if (App.GameProcessIsRunning && !UserConfirmedClose)
             {          

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Logging.Serilog;
 using Avalonia.Styling;
-using Avalonia.Win32.Interop;
 using DynamicData;
 using ReactiveUI;
 using Downloader;
@@ -215,7 +213,7 @@ namespace ZentaTro
         public static AppBuilder BuildAvaloniaApp()
             => AppBuilder.Configure<App>()
                 .UsePlatformDetect()
-                .LogToDebug();
+                .LogToTrace();
 
         /// <summary>
         /// The logger falls back in steps: AutoReportLogger around the file logger, then the bare

@@ -2,6 +2,7 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace ZentaTro.Scripts
 {
@@ -10,10 +11,13 @@ namespace ZentaTro.Scripts
         /// <summary>
         /// True only if the first rule for Users that contains every required right is an Allow
         /// rule. A matching Deny found first gives false. Inherited rules count, and an unreadable
-        /// ACL gives false.
+        /// ACL gives false. Outside Windows there are no ACLs to check, so it gives true.
         /// </summary>
         public static bool HasFullPermission(string directory)
         {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                return true;
+
             try
             {
                 var info = new DirectoryInfo(directory);

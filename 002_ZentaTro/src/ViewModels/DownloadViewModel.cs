@@ -9,6 +9,7 @@ using Downloader.Logging;
 using ZentaTro.Scripts;
 using ZentaTro.Scripts.Localization;
 using ReactiveUI;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using ZentaTro.Scripts.Errors;

@@ -35,7 +35,7 @@ namespace ZentaTro.ViewModels
                     TotalProgress = p;
 
                 // The state changes only when progress crosses 50, not on every tick.
-                var s = TotalProgress > 50 ? State.AnotherState : State.StartLuncher;
+                var s = TotalProgress > 50 ? State.ReadyToLaunch : State.Downloading;
                 if (s != state)
                 {
                     state = s;

@@ -7,13 +7,13 @@ namespace ZentaTro.Scripts.Analytics;
 
 /// <summary>
 /// Reads installer identity values from the current user's registry. Both return null when the key
-/// or value is absent and throw NotSupportedException outside Windows.
+/// or value is absent, and outside Windows, where there is no registry.
 /// </summary>
 internal static class IdentityHelper
 {
     public static string? ReadInstallerTag()
     {
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) throw new NotSupportedException("Registry is Windows only.");
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return null;
         const string keyPath = @"SOFTWARE\TelvaDor";
         const string valueName = "Tag";
             
@@ -23,7 +23,7 @@ internal static class IdentityHelper
         
     public static string? ReadInstallerKey()
     {
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) throw new NotSupportedException("Registry is Windows only.");
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return null;
         const string keyPath = @"SOFTWARE\TelvaDor";
         const string valueName = "Key";
             

@@ -19,7 +19,7 @@ namespace ZentaTro.Scripts.Downloader
         /// </summary>
         public IDisposable InvokeRepeat(Func<bool> action, TimeSpan interval)
         {
-            return Dispatcher.UIThread.InvokeAsync(() => DispatcherTimer.Run(action, interval));
+            return Dispatcher.UIThread.Invoke(() => DispatcherTimer.Run(action, interval));
         }
     }
 }

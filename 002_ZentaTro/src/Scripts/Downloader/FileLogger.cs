@@ -109,7 +109,7 @@ namespace ZentaTro.Scripts.Downloader
         /// path→name1. Numbered copies use the bare file name, so they resolve against the current
         /// directory.
         /// </summary>
-        public static void BackupFile(string path, int maxCopyCount)
+        public static void BackupFile(string path, int maxCopyCount = 3)
         {
             var filename = Path.GetFileNameWithoutExtension(path);
             var ext = Path.GetExtension(path);
