@@ -717,6 +717,9 @@ namespace ZentaTro
 		private static Version VersionAt(string filePath)
 		{
 			var fileVersionInfo = FileVersionInfo.GetVersionInfo(filePath);
+			// Outside Windows the apphost has no version resource; the assembly beside it has.
+			if (fileVersionInfo.FileVersion == null)
+				fileVersionInfo = FileVersionInfo.GetVersionInfo(Path.ChangeExtension(filePath, ".dll"));
 			// The Version constructor throws when FileVersion is null or not in numeric dotted
 			// form.
 			return new Version(fileVersionInfo.FileVersion);

@@ -29,6 +29,10 @@ namespace ZentaTro.Scripts
             // The -wait value is this process's id.
             AddWaitForMeArgument(list);
 
+            // A downloaded file carries no exec bit outside Windows.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
+
             var process = new Process();
             process.StartInfo.FileName = Path.GetFullPath(path);
             process.StartInfo.WorkingDirectory = Path.GetDirectoryName(path);
