@@ -11,13 +11,14 @@ using Downloader.Threading;
 namespace ZentaTro.Tests
 {
     /// <summary>
-    /// An HttpListener on 127.0.0.1 at a free port that answers GET with the bytes stored under the
-    /// request path (404 otherwise).
+    /// An HttpListener on 127.0.0.1 at a free port that answers each request with the bytes stored
+    /// under its path (404 otherwise) and keeps what it was sent.
     /// </summary>
     public sealed class TestHttpServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
+        public ConcurrentQueue<(string path, string body)> Requests { get; } = new ConcurrentQueue<(string, string)>();
         public string Url { get; }
 
         public TestHttpServer()
@@ -68,6 +69,8 @@ namespace ZentaTro.Tests
                 try { context = await listener.GetContextAsync(); }
                 catch { return; }
                 using var response = context.Response;
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    Requests.Enqueue((context.Request.Url.AbsolutePath, await reader.ReadToEndAsync()));
                 if (Files.TryGetValue(context.Request.Url.AbsolutePath, out var bytes))
                     await response.OutputStream.WriteAsync(bytes);
                 else
@@ -85,5 +88,25 @@ namespace ZentaTro.Tests
     {
         public void InvokeAsync(Action action) => action();
         public IDisposable InvokeRepeat(Func<bool> action, TimeSpan interval) => new MemoryStream();
+    }
+}
+
+namespace ZentaTro.Tests
+{
+    public static class Wait
+    {
+        /// <summary>
+        /// Polls the condition until it holds, for ten seconds at most.
+        /// </summary>
+        public static void Until(Func<bool> condition, string what)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("Waited in vain for " + what);
+                System.Threading.Thread.Sleep(20);
+            }
+        }
     }
 }

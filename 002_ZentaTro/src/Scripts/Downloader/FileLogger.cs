@@ -77,6 +77,10 @@ namespace ZentaTro.Scripts.Downloader
                             file.Flush();
                             enqueueEvent.Reset();
                         }
+
+                        // What was logged before Finish is written too.
+                        while (queue.TryDequeue(out var log))
+                            file.WriteLine(string.Format("{0:MM/dd/yyyy HH:mm:ss} [{1}] {2}", DateTime.Now, CorrectLevel(log.level), log.message));
                     }
                 }
             });
