@@ -19,6 +19,7 @@ namespace ZentaTro.Tests
         private readonly HttpListener listener = new HttpListener();
         public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
         public ConcurrentQueue<(string path, string body)> Requests { get; } = new ConcurrentQueue<(string, string)>();
+        private readonly ConcurrentDictionary<string, string> hashes = new ConcurrentDictionary<string, string>();
         public string Url { get; }
 
         public TestHttpServer()
@@ -36,29 +37,34 @@ namespace ZentaTro.Tests
         public void Set(string path, string text) => Files[path] = Encoding.UTF8.GetBytes(text);
 
         /// <summary>
-        /// Stores a file under set/path and rewrites set/hash.map from the set's files.
+        /// Stores a file under set/path and rewrites set/hash.map from the set's files; a given hash
+        /// stands in the hash map in place of the file's own.
         /// </summary>
         public void SetFile(string set, string path, string text, string hash = null)
         {
             Set($"/{set}/{path}", text);
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            var lines = Files.Where(x => x.Key.StartsWith($"/{set}/") && !x.Key.EndsWith("/hash.map")).Select(x =>
-            {
-                var relative = x.Key.Substring(set.Length + 2);
-                var temp = Path.Combine(folder, "file");
-                File.WriteAllBytes(temp, x.Value);
-                var fileHash = relative == path && hash != null ? hash : Downloader.Bundles.HashMapTool.CalculateHash(temp);
-                return $"{Path.GetFileName(relative)},{relative},{fileHash},{x.Value.Length}";
-            });
-            Set($"/{set}/hash.map", string.Join("\n", lines.ToList()));
+            if (hash != null)
+                hashes[$"/{set}/{path}"] = hash;
+            WriteHashMap(set);
         }
 
         public void Remove(string set, string path)
         {
             Files.TryRemove($"/{set}/{path}", out _);
-            var first = Files.Keys.First(x => x.StartsWith($"/{set}/") && !x.EndsWith("/hash.map"));
-            SetFile(set, first.Substring(set.Length + 2), Encoding.UTF8.GetString(Files[first]));
+            WriteHashMap(set);
+        }
+
+        private void WriteHashMap(string set)
+        {
+            var temp = Path.GetTempFileName();
+            var lines = Files.Where(x => x.Key.StartsWith($"/{set}/") && !x.Key.EndsWith("/hash.map")).Select(x =>
+            {
+                var relative = x.Key.Substring(set.Length + 2);
+                File.WriteAllBytes(temp, x.Value);
+                var hash = hashes.TryGetValue(x.Key, out var given) ? given : Downloader.Bundles.HashMapTool.CalculateHash(temp);
+                return $"{Path.GetFileName(relative)},{relative},{hash},{x.Value.Length}";
+            }).ToList();
+            Set($"/{set}/hash.map", string.Join("\n", lines));
         }
 
         private async Task ServeAsync()
