@@ -31,7 +31,6 @@ namespace ZentaTro.Tests
             server.Files.TryRemove("/status", out _);
             Wait.Until(() => events.Count == 3, "failure");
             Assert.Equal(ServerStatusManager.Unknown, manager.Status);
-            System.Threading.Thread.Sleep(200);
             server.Set("/status", "{\"status\": \"available\"}");
             Wait.Until(() => events.Count == 4, "available again");
 
