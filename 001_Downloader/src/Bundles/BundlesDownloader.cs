@@ -74,9 +74,7 @@ namespace Downloader.Bundles
 
         public async Task EnqueueHashMapAsync(string directory, string url, string downloadOrderUrl, DownloadOrder order)
         {
-            var remoteHashMap = await WebUtils.DownloadStringAsync(Settings.CombineUrl(url, remoteHashMapFilename));
-            var localHashMapPath = Path.Combine(directory, localHashMapFilename);
-            var localHashMap = File.Exists(localHashMapPath) ? await FileTool.ReadAllFileAsync(localHashMapPath) : string.Empty;
+            var (localHashMap, remoteHashMap) = await ReadHashMapsAsync(directory, localHashMapFilename, url);
             var orderFile = string.IsNullOrEmpty(downloadOrderUrl)
                 ? DownloadOrderFile.Empty
                 : await DownloadOrderFile.ReadFromUriAsync(new Uri(downloadOrderUrl), (int)order, logger);
@@ -85,7 +83,7 @@ namespace Downloader.Bundles
             {
                 Items = new Dictionary<string, DownloadProgressInternal>(),
                 FilesDirectory = directory,
-                LocalHashMapPath = localHashMapPath,
+                LocalHashMapPath = Path.Combine(directory, localHashMapFilename),
                 RemoteUrl = url,
                 DownloadOrderUrl = downloadOrderUrl
             };
@@ -163,9 +161,7 @@ namespace Downloader.Bundles
 
         public async Task<bool> AnyUpdate(string directory, string localHashMapFileName, string url)
         {
-            var remoteHashMap = await WebUtils.DownloadStringAsync(Settings.CombineUrl(url, remoteHashMapFilename));
-            var localHashMapPath = Path.Combine(directory, localHashMapFileName);
-            var localHashMap = File.Exists(localHashMapPath) ? await FileTool.ReadAllFileAsync(localHashMapPath) : string.Empty;
+            var (localHashMap, remoteHashMap) = await ReadHashMapsAsync(directory, localHashMapFileName, url);
             return HashMapTool.CompareHashMaps(directory, localHashMap, remoteHashMap, CancellationToken.None)
                 .Any(x => x.status != FileStatus.ValidInLocal);
         }
@@ -198,6 +194,16 @@ namespace Downloader.Bundles
                     file.order = order;
                 }
             }
+        }
+
+        /// <summary>
+        /// The local hash map file in directory (empty when there is none yet) and the remote one at url.
+        /// </summary>
+        private async Task<(string local, string remote)> ReadHashMapsAsync(string directory, string localHashMapFileName, string url)
+        {
+            var remote = await WebUtils.DownloadStringAsync(Settings.CombineUrl(url, remoteHashMapFilename));
+            var localPath = Path.Combine(directory, localHashMapFileName);
+            return (File.Exists(localPath) ? await FileTool.ReadAllFileAsync(localPath) : string.Empty, remote);
         }
 
         private DownloadProgressInternal FindFile(string path)
