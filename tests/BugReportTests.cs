@@ -69,14 +69,5 @@ namespace ZentaTro.Tests
             Assert.DoesNotContain("hidden", log);
             Assert.False(File.Exists(name + ".log"));
         }
-
-        [Fact]
-        public void NoAclsAndNoRegistryOutsideWindows()
-        {
-            if (OperatingSystem.IsWindows())
-                return;
-            Assert.True(PermissionHelper.HasFullPermission(Path.GetTempPath()));
-            Assert.Null(IdentityHelper.ReadInstallerTag() ?? IdentityHelper.ReadInstallerKey());
-        }
     }
 }

@@ -55,14 +55,14 @@ namespace ZentaTro.Tests
         {
             var xml = new ConfigurationBuilder(logger)
                 .AppendValue("article:background-image", "resm:image.png")
-                .AppendXml("<article><en><title>News</title><ul><li>a</li><li>b</li></ul></en></article>", "article")
+                .AppendXml("<article><en><title>News &amp; &lt;notes&gt;</title><ul><li>a&amp;b</li><li>b</li></ul></en></article>", "article")
                 .SerializeToXml("article", key => key.Replace("article:", ""));
 
             var configuration = new ConfigurationBuilder(logger).AppendXml(xml, "article").BuildConfiguration();
 
-            Assert.Equal("News", configuration.GetValue<string>("article:en:title"));
+            Assert.Equal("News & <notes>", configuration.GetValue<string>("article:en:title"));
             Assert.Equal("resm:image.png", configuration.GetValue<string>("article:background-image"));
-            Assert.Equal(new List<string> { "a", "b" }, configuration.GetValue<List<string>>("article:en:ul:li"));
+            Assert.Equal(new List<string> { "a&b", "b" }, configuration.GetValue<List<string>>("article:en:ul:li"));
         }
 
         [Fact]

@@ -261,7 +261,7 @@ namespace ZentaTro
 
             // The query is lazy, so the process list is read each time the result is enumerated.
             return Process.GetProcessesByName(process.ProcessName)
-                .Where(x => x.MainModule.FileName == processFile)
+                .Where(x => x.MainModule?.FileName == processFile)
                 .Where(x => x.Id != process.Id);
         }
 

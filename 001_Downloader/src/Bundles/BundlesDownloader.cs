@@ -368,6 +368,8 @@ namespace Downloader.Bundles
                 return;
             lock (queueLock)
             {
+                if (IsCriticalOrderFinished)
+                    return;
                 bool pending = queue.Any(x => x.file.order <= DownloadOrder.Critical)
                                || inProgress.Any(x => x.order <= DownloadOrder.Critical)
                                || hashMaps.Any(m => m.Items.Values.Any(f => f.order <= DownloadOrder.Critical && f.status == FileStatus.ErrorFinal));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 namespace Downloader.Configuration
@@ -80,13 +81,12 @@ namespace Downloader.Configuration
                     case List<string> strings:
                         {
                             foreach (var s in strings)
-                                sb.AppendLine(indentString + "<" + kvp.Key + ">" + s + "</" + kvp.Key + ">");
+                                sb.AppendLine(indentString + "<" + kvp.Key + ">" + SecurityElement.Escape(s) + "</" + kvp.Key + ">");
                             continue;
                         }
                 }
 
-                // Values are written with ToString and not XML-escaped.
-                sb.AppendLine($"{indentString}<{kvp.Key}>{kvp.Value}</{kvp.Key}>");
+                sb.AppendLine($"{indentString}<{kvp.Key}>{SecurityElement.Escape(kvp.Value?.ToString())}</{kvp.Key}>");
             }
         }
         public static ConfigurationBuilder AppendXmlFile(this ConfigurationBuilder builder, string path, bool required = true, string prefix = "")

@@ -8,14 +8,12 @@ namespace Downloader.Logging
     public static class LoggerExtensions
     {
         public static void Trace(this ILogger logger, string message) => logger.Log(LogLevel.Trace, message);
-        public static void Trace(this ILogger logger, string message, Exception exception) => logger.Log(LogLevel.Trace, message, exception);
         public static void Trace(this ILogger logger, Exception exception) => logger.Log(LogLevel.Trace, exception.Message, exception);
 
         public static void Debug(this ILogger logger, string message) => logger.Log(LogLevel.Debug, message);
         public static void Debug(this ILogger logger, string message, Exception exception) => logger.Log(LogLevel.Debug, message, exception);
 
         public static void Info(this ILogger logger, string message) => logger.Log(LogLevel.Info, message);
-        public static void Info(this ILogger logger, string message, Exception exception) => logger.Log(LogLevel.Info, message, exception);
 
         public static void Warning(this ILogger logger, string message) => logger.Log(LogLevel.Warning, message);
         public static void Warning(this ILogger logger, string message, Exception exception) => logger.Log(LogLevel.Warning, message, exception);

@@ -12,7 +12,7 @@ namespace Patcher.ConfigurationService
     /// </summary>
     public class ConfigService : InMemoryConfiguration
     {
-        public ConfigService(string json, ILogger logger, string prefix = "")
+        public ConfigService(string json, ILogger logger, string prefix)
             : base(Flatten(JObject.Parse(json), prefix), logger)
         {
         }
