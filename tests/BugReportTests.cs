@@ -9,7 +9,6 @@ using Avalonia;
 using Downloader.Configuration;
 using Downloader.Logging;
 using Xunit;
-using ZentaTro.Scripts;
 using ZentaTro.Scripts.Analytics;
 using ZentaTro.Scripts.Downloader;
 
