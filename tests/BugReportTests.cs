@@ -50,6 +50,21 @@ namespace ZentaTro.Tests
         }
 
         [Fact]
+        public async Task UnreachableReportServerFailsTheSend()
+        {
+            using var server = new TestHttpServer();
+            server.Set("/logs", $"{{\"url\": \"{server.Url}/received/log.zip\", \"error\": \"\"}}");
+            var configuration = new InMemoryConfiguration(new Dictionary<string, object>
+            {
+                { "bugreport:server-url", "http://127.0.0.1:1/bugreport" },
+                { "bugreport:server-files-url", server.Url + "/logs" }
+            }, new ConsoleLogger());
+
+            await Assert.ThrowsAnyAsync<Exception>(() => Downloader.Bundles.BugReportSender.Send(
+                "text", "me@example.net", "", new MemoryStream(new byte[] { 1 }), configuration, new ConsoleLogger()));
+        }
+
+        [Fact]
         public async Task LogIsRotatedAndFilteredByLevel()
         {
             var name = $"rotate-{Guid.NewGuid():N}";

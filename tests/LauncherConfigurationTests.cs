@@ -34,12 +34,15 @@ namespace ZentaTro.Tests
         }
 
         [Fact]
-        public void ConfigServiceFlattensTheRemoteConfigurationUnderItsPrefix()
+        public async System.Threading.Tasks.Task ConfigServiceFlattensTheRemoteConfigurationUnderItsPrefix()
         {
             var json = "{\"updater_files\": {\"url\": \"http://127.0.0.1:1/local/updater\"}, " +
                        "\"service\": {\"LOGGERSERVICE\": {\"protocol\": \"http\", \"host\": \"127.0.0.1\", \"port\": \"8765\"}}}";
 
-            IConfiguration configuration = new ConfigService(json, new ConsoleLogger(), "config-service:");
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + " config.json");
+            File.WriteAllText(path, json);
+
+            IConfiguration configuration = new ConfigService(await Downloader.Bundles.WebUtils.DownloadStringAsync(new Uri(path)), new ConsoleLogger(), "config-service:");
 
             Assert.Equal("http://127.0.0.1:1/local/updater", configuration.GetValue<string>("config-service:updater_files.url"));
             Assert.Equal("8765", configuration.GetValue<string>("config-service:service.LOGGERSERVICE.port"));

@@ -95,6 +95,10 @@ namespace ZentaTro
                     using (MemoryStream zipMemoryStream = await ZipUtils.ReadFilesAndZipInMemory(fileNames, path => path.Replace(@".\", ""), FileShare.ReadWrite, CompressionLevel.Fastest))
                         await BugReportSender.Send(text, email, installerData, zipMemoryStream, configuration, logger);
                 }
+                catch (Exception e)
+                {
+                    logger.Error("Failed to send manual bugreport.", e);
+                }
                 finally
                 {
                     await Dispatcher.UIThread.InvokeAsync(Close, DispatcherPriority.Normal);

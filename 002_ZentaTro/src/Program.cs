@@ -48,7 +48,8 @@ namespace ZentaTro
             if (0 < logLevelIndexPlusOne && logLevelIndexPlusOne < args.Length)
             {
                 var logLevelString = args[logLevelIndexPlusOne];
-                Enum.TryParse<LogLevel>(logLevelString, out logLevel);
+                if (Enum.TryParse<LogLevel>(logLevelString, out var parsedLogLevel))
+                    logLevel = parsedLogLevel;
             }
 
             Logger = InitLogger(LogPath, logLevel);
@@ -261,7 +262,12 @@ namespace ZentaTro
 
             // The query is lazy, so the process list is read each time the result is enumerated.
             return Process.GetProcessesByName(process.ProcessName)
-                .Where(x => x.MainModule?.FileName == processFile)
+                .Where(x =>
+                {
+                    // A process of another user or an elevated one denies reading its module.
+                    try { return x.MainModule?.FileName == processFile; }
+                    catch (System.ComponentModel.Win32Exception) { return false; }
+                })
                 .Where(x => x.Id != process.Id);
         }
 
@@ -276,7 +282,7 @@ namespace ZentaTro
                 escapedDirectory += new string('\\', escapedDirectory.Length - escapedDirectory.TrimEnd('\\').Length);
             }
 
-            using var process = new Process();
+            var process = new Process();
             process.StartInfo.FileName = Process.GetCurrentProcess().MainModule.FileName;
             process.StartInfo.Arguments = "-write-permission \"" + escapedDirectory + "\"";
             // The "runas" verb needs shell execute to raise the elevation prompt.

@@ -87,6 +87,7 @@ namespace Downloader.Bundles
                     using var httpClient = new HttpClient();
                     var response = await httpClient.PostAsync(bugreportUrl, webForm);
                     logger.Trace("Bugreport response: " + await response.Content.ReadAsStringAsync());
+                    response.EnsureSuccessStatusCode();
                     break;
                 }
                 catch (Exception ex)
@@ -97,6 +98,8 @@ namespace Downloader.Bundles
                         // Waits two seconds between tries, not after the last one.
                         await Task.Delay(2000);
                     }
+                    else
+                        throw;
                 }
             }
         }

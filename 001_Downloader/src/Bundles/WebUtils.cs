@@ -14,7 +14,7 @@ namespace Downloader.Bundles
         {
             if (url.IsFile)
             {
-                string filePath = url.AbsoluteUri.Replace(url.Scheme + ":", "").TrimStart('/');
+                string filePath = url.LocalPath;
                 return await FileTool.ReadAllFileAsync(filePath);
             }
 

@@ -11,9 +11,9 @@ namespace ZentaTro.Scripts
     {
         public static async Task DownloadFile(string uri, string path)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
-            var requestStream = await httpClient.GetStreamAsync(uri);
+            using var requestStream = await httpClient.GetStreamAsync(uri);
 
             using var fileStream = new FileStream(path, FileMode.Create);
             await requestStream.CopyToAsync(fileStream);
@@ -41,12 +41,12 @@ namespace ZentaTro.Scripts
             }
             else if (uri.StartsWith("file:"))
             {
-                var path = uri.Replace("file:", "").TrimStart('/');
-                return (new FileStream(path, FileMode.Open), null);
+                var path = new Uri(uri).LocalPath;
+                return (new FileStream(path, FileMode.Open, FileAccess.Read), null);
             }
             else
             {
-                return (new FileStream(uri, FileMode.Open), null);
+                return (new FileStream(uri, FileMode.Open, FileAccess.Read), null);
             }
         }
     }

@@ -48,8 +48,8 @@ namespace ZentaTro.Scripts
         }
 
         /// <summary>
-        /// Returns at once and works on the thread pool. Each failure waits one second and then
-        /// schedules another attempt.
+        /// Returns at once and works on the thread pool. Each failure but the last of tries waits
+        /// one second and then schedules another attempt.
         /// </summary>
         public void Run(IConfiguration configuration, int tries)
         {
@@ -76,7 +76,7 @@ namespace ZentaTro.Scripts
                         var path = "LauncherData/article-image.png";
                         logger.Debug($"NewsService: downloading article image to \"{path}\"");
                         await DownloadImage(backgroundImage, path);
-                        backgroundImage = $"file:///{path}";
+                        backgroundImage = path;
                     }
                     else if (!string.IsNullOrEmpty(backgroundImage)
                              && !backgroundImage.StartsWith("resm:", StringComparison.Ordinal))
@@ -122,8 +122,11 @@ namespace ZentaTro.Scripts
                         logger.Info($"NewsService: still no article.");
                     }
 
-                    await Task.Delay(1000);
-                    Run(configuration, tries - 1);
+                    if (tries > 1)
+                    {
+                        await Task.Delay(1000);
+                        Run(configuration, tries - 1);
+                    }
                 }
             });
         }
@@ -185,7 +188,7 @@ namespace ZentaTro.Scripts
             {
                 // Url is relative.
                 var last = articleUrl.Split('/').Last();
-                var replaced = articleUrl.Replace(last, imageUrl.Trim('/'));
+                var replaced = articleUrl.Substring(0, articleUrl.Length - last.Length) + imageUrl.Trim('/');
                 logger.Trace($"NewsService: replacing relative image url to \"{replaced}\"");
                 return replaced;
             }

@@ -52,7 +52,7 @@ namespace ZentaTro.Views
         }
 
         public void CloseReportDialog() {
-            if((dialog != null && dialog.IsActive)) dialog.Close();
+            if(dialog != null) dialog.Close();
             // Disposing cancels timers that have not fired, so no dialog opens after this call.
             foreach(var timer in timers) timer.Dispose();
             timers.Clear();

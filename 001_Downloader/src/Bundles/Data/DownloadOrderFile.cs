@@ -64,7 +64,7 @@ namespace Downloader.Bundles.Data
 
         public static async Task<DownloadOrderFile> ReadFromFileAsync(string path, int defaultOrder, ILogger logger)
         {
-            using (FileStream reader = new FileStream(path, FileMode.Open))
+            using (FileStream reader = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 return await ReadFromStreamAsync(reader, defaultOrder, logger);
             }
@@ -76,7 +76,7 @@ namespace Downloader.Bundles.Data
             {
                 if (uri.Scheme == Uri.UriSchemeFile)
                 {
-                    string filePath = uri.ToString().Replace("file:", "").TrimStart('/');
+                    string filePath = uri.LocalPath;
                     using (var fileStream = System.IO.File.OpenRead(filePath))
                     {
                         return await ReadFromStreamAsync(fileStream, defaultOrder, logger);
@@ -84,6 +84,7 @@ namespace Downloader.Bundles.Data
                 }
 
                 var response = await client.GetAsync(uri);
+                response.EnsureSuccessStatusCode();
                 Stream responseStream = await response.Content.ReadAsStreamAsync();
                 return await ReadFromStreamAsync(responseStream, defaultOrder, logger);
             }

@@ -40,11 +40,11 @@ namespace ZentaTro.Scripts.Analytics
 
                 // On any failure the file is moved aside, so a later run no longer finds it at
                 // firstReportsPath. Example: "reports.json" becomes "reports.backup.json" in the
-                // current directory.
+                // same directory.
                 try
                 {
                     var fileName = Path.GetFileNameWithoutExtension(firstReportsPath);
-                    var backupPath = fileName + ".backup.json";
+                    var backupPath = Path.Combine(Path.GetDirectoryName(firstReportsPath), fileName + ".backup.json");
                     if (File.Exists(backupPath))
                         File.Delete(backupPath);
                     File.Move(firstReportsPath, backupPath);

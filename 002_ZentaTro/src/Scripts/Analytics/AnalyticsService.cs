@@ -79,6 +79,10 @@ namespace ZentaTro.Scripts.Analytics
                 logger.Error($"Analytics: failed to read queue from '{failedQueuePath}'. Assuming it's empty.", e);
             }
             
+            // Stranded reports are queued before the loop starts, so only the loop touches
+            // failedQueue from then on.
+            await TrySendFailedQueue();
+
             // The token must be taken before the loop starts, because SendLoop checks it for every
             // item.
             ct       = cts.Token;
@@ -86,9 +90,6 @@ namespace ZentaTro.Scripts.Analytics
  
             IsInitialized   = true;
             logger.Info("Analytics: Initialized");
-
-            // Stranded reports are queued behind any already added, so they are sent after those.
-            await TrySendFailedQueue();
         }
 
         private async Task TrySendFailedQueue()

@@ -100,9 +100,9 @@ namespace ZentaTro.Scripts.Configuration
                 // value token is then skipped because it lacks "-". A value cannot start with "-".
                 bool nextIsValue = i + 1 < args.Length && !args[i + 1].StartsWith("-");
                 if (nextIsValue)
-                    dict.Add(name, args[i + 1]);
+                    dict[name] = args[i + 1];
                 else
-                    dict.Add(name, true);
+                    dict[name] = true;
             }
 
             builder.AppendDictionary(dict);

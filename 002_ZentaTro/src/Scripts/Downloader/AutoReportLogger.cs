@@ -65,6 +65,7 @@ namespace ZentaTro.Scripts.Downloader
             {
                 // Blocks until Log or Finish signals.
                 enqueueEvent.WaitOne();
+                enqueueEvent.Reset();
                 try
                 {
                     while (queue.TryDequeue(out var log))
@@ -116,8 +117,6 @@ namespace ZentaTro.Scripts.Downloader
                     // report.
                     otherLogger?.Log(LogLevel.Error, "AutoReportLogger: failed to send log.", ex);
                 }
-
-                enqueueEvent.Reset();
             }
         }
 

@@ -69,11 +69,11 @@ namespace ZentaTro.Scripts.Downloader
         /// </summary>
         public bool TryInitTcpHost(int port, string clientDirectory)
         {
-            // Ports of 65353 and above are reported and also thrown to the caller, unlike the
+            // Ports above 65535 are reported and also thrown to the caller, unlike the
             // other failures here, which return false.
-            if (port >= 65353)
+            if (port > 65535)
             {
-                LogAndInvokeError("Bad Port value. Must be between 0 and 65353.", new ArgumentException("Invalid port value", nameof(port)));
+                LogAndInvokeError("Bad Port value. Must be between 0 and 65535.", new ArgumentException("Invalid port value", nameof(port)));
                 throw new ArgumentException("Invalid port value", nameof(port));
             }
             

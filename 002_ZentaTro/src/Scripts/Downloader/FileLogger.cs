@@ -69,13 +69,13 @@ namespace ZentaTro.Scripts.Downloader
                         while (!ct.IsCancellationRequested)
                         {
                             enqueueEvent.WaitOne();
+                            enqueueEvent.Reset();
                             while (queue.TryDequeue(out var log))
                             {
                                 file.WriteLine(string.Format("{0:MM/dd/yyyy HH:mm:ss} [{1}] {2}", DateTime.Now, CorrectLevel(log.level), log.message));
                             }
 
                             file.Flush();
-                            enqueueEvent.Reset();
                         }
 
                         // What was logged before Finish is written too.
