@@ -32,7 +32,7 @@ namespace ZentaTro.Tests
         }
 
         [Fact]
-        public void RelativeImageOfAnArticleUrlEndingInSlashIsDownloaded()
+        public async System.Threading.Tasks.Task RelativeImageOfAnArticleUrlEndingInSlashIsDownloaded()
         {
             using var server = new TestHttpServer();
             server.Set("/news/", "<article><background-image>image.png</background-image><en><title>News</title></en></article>");
@@ -45,7 +45,7 @@ namespace ZentaTro.Tests
             news.Run(configuration, 2);
             Wait.Until(() => updated != null, "the article");
 
-            var (stream, _) = FileHelper.OpenFile(updated.GetValue<string>("article:background-image")).Result;
+            var (stream, _) = await FileHelper.OpenFile(updated.GetValue<string>("article:background-image"));
             using (stream)
                 Assert.Equal("image bytes", new StreamReader(stream).ReadToEnd());
         }
