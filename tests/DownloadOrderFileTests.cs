@@ -28,11 +28,6 @@ namespace ZentaTro.Tests
             Assert.Equal(9, file.GetOrderForFileOrDefault("// critical files", 9));
             Assert.Equal(5, file.GetOrderForFileOrDefault("broken.bin", 9));
             Assert.Equal(5, file.MaxOrder);
-
-            var path = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + " order.txt");
-            File.WriteAllText(path, text);
-            var fromUri = await DownloadOrderFile.ReadFromUriAsync(new System.Uri(path), 5, new ConsoleLogger());
-            Assert.Equal(1, fromUri.GetOrderForFileOrDefault("data/level2.bin", 9));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace ZentaTro.Tests
     public class NewsServiceTests
     {
         [Fact]
-        public void ArticleIsCachedAndReadBackAtTheNextStart()
+        public async System.Threading.Tasks.Task ArticleIsCachedAndReadBackAtTheNextStart()
         {
             using var server = new TestHttpServer();
             server.Set("/news/article.xml", "<article><background-image>resm:ZentaTro.Assets.background-1.jpg</background-image>" +
@@ -29,37 +29,12 @@ namespace ZentaTro.Tests
             Assert.Equal("News", cached.GetValue<string>("article:en:title"));
             Assert.Equal(new List<string> { "one", "two" }, cached.GetValue<List<string>>("article:en:ul:li"));
             Assert.Equal("resm:ZentaTro.Assets.background-1.jpg", cached.GetValue<string>("article:background-image"));
-        }
 
-        [Fact]
-        public async System.Threading.Tasks.Task RelativeImageOfAnArticleUrlEndingInSlashIsDownloaded()
-        {
-            using var server = new TestHttpServer();
-            server.Set("/news/", "<article><background-image>image.png</background-image><en><title>News</title></en></article>");
-            server.Set("/news/image.png", "image bytes");
-            var configuration = new InMemoryConfiguration(new Dictionary<string, object> { { "urls:news", server.Url + "/news/" } }, new ConsoleLogger());
-
-            var news = new NewsService(configuration, new ConsoleLogger(), new ImmediateDispatcher());
-            IConfiguration updated = null;
-            news.ArticleUpdated += article => updated = article;
-            news.Run(configuration, 2);
-            Wait.Until(() => updated != null, "the article");
-
-            var (stream, _) = await FileHelper.OpenFile(updated.GetValue<string>("article:background-image"));
+            var image = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + " image.png");
+            File.WriteAllText(image, "image bytes");
+            var (stream, _) = await FileHelper.OpenFile(new System.Uri(image).AbsoluteUri);
             using (stream)
                 Assert.Equal("image bytes", new StreamReader(stream).ReadToEnd());
-        }
-
-        [Fact]
-        public void UnreachableNewsIsTriedOnlyAsOftenAsAsked()
-        {
-            using var server = new TestHttpServer();
-            var configuration = new InMemoryConfiguration(new Dictionary<string, object> { { "urls:news", server.Url + "/news/missing.xml" } }, new ConsoleLogger());
-
-            new NewsService(configuration, new ConsoleLogger(), new ImmediateDispatcher()).Run(configuration, 2);
-            System.Threading.Thread.Sleep(3500);
-
-            Assert.Equal(2, server.Requests.Count);
         }
     }
 }

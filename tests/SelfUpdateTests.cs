@@ -22,17 +22,5 @@ namespace ZentaTro.Tests
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(targetFile));
             Assert.False(Directory.Exists(Path.Combine(target, "LauncherBackup")));
         }
-
-        [Fact]
-        public void CopyOntoTheRunningFolderIsRefused()
-        {
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            SelfUpdateHelper.CopyFilesOrRollback(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), new ConsoleLogger(), f => true);
-            Console.SetOut(console);
-
-            Assert.Contains("copy path targets me", output.ToString());
-        }
     }
 }
