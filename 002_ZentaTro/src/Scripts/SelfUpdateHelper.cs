@@ -79,7 +79,7 @@ namespace ZentaTro.Scripts
 
             // Copying onto the running folder would move its own files into the backup, so it is
             // refused.
-            if (Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDir)) == Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory)))
+            if (Path.TrimEndingDirectorySeparator(targetDir) == Path.TrimEndingDirectorySeparator(thisDir))
             {
                 Console.WriteLine("Copy failed: copy path targets me.");
                 return;
