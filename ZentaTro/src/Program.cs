@@ -72,11 +72,11 @@ namespace ZentaTro
             bool wait = args.Contains("-wait");
             if (wait)
             {
-                var waitIndexPlusOne = Array.IndexOf(args, "-wait");
+                var waitIndex = Array.IndexOf(args, "-wait");
 
                 // "-wait" must be followed by a process id. If it is the last argument, startup
                 // stops.
-                if (waitIndexPlusOne >= args.Length - 1)
+                if (waitIndex >= args.Length - 1)
                 {
                     Logger.Critical("Wait process id not specified.");
                     Logger.Finish().Wait();
@@ -84,7 +84,7 @@ namespace ZentaTro
                 }
                 else
                 {
-                    bool success = Int32.TryParse(args[waitIndexPlusOne + 1], out int id);
+                    bool success = Int32.TryParse(args[waitIndex + 1], out int id);
                     if (success)
                     {
                         // If the process has already exited, GetProcessById throws, and startup
