@@ -619,10 +619,8 @@ namespace ZentaTro
 
 			var remoteConfig = await TryDownloadRemoteConfigAsync(configServiceUrl, environment);
 
-			var mergedConfig = new ConfigurationBuilder(logger).AppendConfiguration(configuration)
+			return new ConfigurationBuilder(logger).AppendConfiguration(configuration)
 				.AppendConfiguration(remoteConfig).BuildConfiguration();
-
-			return mergedConfig;
 		}
 
 		/// <exception cref="ConfigServerError">Failed to get remote config from server after 5 retries.</exception>

@@ -25,8 +25,8 @@ namespace ZentaTro
             string localizedMessage = localization.GetText(messageOrLocalizationKey, messageOrLocalizationKey);
 
             this.FindControl<TextBlock>("Message").Text = localizedMessage;
-            (this.FindControl<Button>("Yes") as ContentControl).Content = localization.GetText("message-yes", "YES");
-            (this.FindControl<Button>("No") as ContentControl).Content = localization.GetText("message-no", "NO");
+            this.FindControl<Button>("Yes").Content = localization.GetText("message-yes", "YES");
+            this.FindControl<Button>("No").Content = localization.GetText("message-no", "NO");
 
             this.FindControl<Button>("Yes").Click += this.OnYesClicked;
             this.FindControl<Button>("No").Click += this.OnNoClicked;

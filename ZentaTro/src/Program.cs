@@ -65,7 +65,7 @@ namespace ZentaTro
                 while (!Debugger.IsAttached)
                 {
                     Task.Delay(100).Wait();
-                };
+                }
                 Logger.Info("Debugger attached. Let's go!");
             }
 

@@ -12,7 +12,7 @@ namespace Downloader.Configuration
         public static string SerializeToXml(this ConfigurationBuilder builder, string rootName = "configuration", Func<string, string> deformKey = null)
         {
             // With no key transform, keys are written unchanged.
-            if (deformKey == null) deformKey = new Func<string, string>(x => x);
+            if (deformKey == null) deformKey = x => x;
 
             // Each distinct key is written once with the value that GetValue resolves, so only the
             // winning layer's value is serialized.
@@ -27,8 +27,7 @@ namespace Downloader.Configuration
             stringBuilder.AppendLine("<" + rootName + ">");
             AppendLineRecursive(stringBuilder, rootNode, 2);
             stringBuilder.AppendLine("</" + rootName + ">");
-            string xml = stringBuilder.ToString();
-            return xml;
+            return stringBuilder.ToString();
         }
         static void AppenLeaf(Dictionary<string, object> rootNode, string key, object value)
         {

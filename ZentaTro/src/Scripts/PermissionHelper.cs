@@ -46,7 +46,7 @@ namespace ZentaTro.Scripts
 
                 return false;
             }
-            catch (UnauthorizedAccessException _)
+            catch (UnauthorizedAccessException)
             {
                 return false;
             }

@@ -27,12 +27,10 @@ namespace ZentaTro.Scripts
             var regex = new Regex("([?&])" + name + "=[^&]+", RegexOptions.IgnoreCase);
             if (regex.IsMatch(url))
             {
-                var newUrl = regex.Replace(url, "$1" + name + "=" + value);
-                return newUrl;
+                return regex.Replace(url, "$1" + name + "=" + value);
             }
 
-            var finalUrl = url.Contains("?") ? url + "&" + name + "=" + value : url + "?" + name + "=" + value;
-            return finalUrl;
+            return url.Contains("?") ? url + "&" + name + "=" + value : url + "?" + name + "=" + value;
         }
 
         public static void OpenUrl(string url)

@@ -311,12 +311,12 @@ namespace ZentaTro.Scripts.Analytics
         
         private async Task WriteFailedQueueToFileWithRetries()
         {
-            await Action_With5Retries_10SecDelay(WriteFailedQueueToFile, "Analytics: WriteFailedQueueToFileWithRetries failed"); ;
+            await Action_With5Retries_10SecDelay(WriteFailedQueueToFile, "Analytics: WriteFailedQueueToFileWithRetries failed");
         }
         
         private async Task WriteFirstReportsToFileWithRetries()
         {
-            await Action_With5Retries_10SecDelay(WriteFirstReportsToFile, "Analytics: WriteFirstReportsToFileWithRetries failed"); ;
+            await Action_With5Retries_10SecDelay(WriteFirstReportsToFile, "Analytics: WriteFirstReportsToFileWithRetries failed");
         }
 
         /// <summary>
