@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -71,7 +72,7 @@ namespace ZentaTro.Scripts.Downloader
         {
             // Ports above 65535 are reported and also thrown to the caller, unlike the
             // other failures here, which return false.
-            if (port > 65535)
+            if (port > IPEndPoint.MaxPort)
             {
                 LogAndInvokeError("Bad Port value. Must be between 0 and 65535.", new ArgumentException("Invalid port value", nameof(port)));
                 throw new ArgumentException("Invalid port value", nameof(port));
